@@ -26,6 +26,12 @@ namespace Administration.Data.Services
         private readonly ITenantDataService _tenantDataService;
         private readonly EFCoreODataProvider _dbContext;
 
+        static ImportExportService()
+        {
+            // ExcelDataReader reads the code page 1252 that .NET does not hold without this provider.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        }
+
         public ImportExportService(IConnectionProvider connectionProvider, JsonSerializerOptions jsonSerializerOptions,
             IOrganisationDataService organisationDataService, IGroupTypeDataService groupTypeDataService, IGroupDataService groupDataService,
              IUserDataService userDataService, IRoleDataService roleDataService, ITenantDataService tenantDataService, EFCoreODataProvider dbContext, ILogger<ImportExportService> log)

@@ -1,0 +1,7 @@
+namespace Administration.Data.Contracts
+{
+    public interface IImportRecord
+    {
+        string GetOrganisationReference();
+    }
+}

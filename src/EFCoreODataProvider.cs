@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Administration.Data
+{
+    public class EFCoreODataProvider : DbContext
+    {
+    }
+}

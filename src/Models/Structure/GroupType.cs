@@ -1,0 +1,10 @@
+using System;
+
+namespace Administration.Data.Models.Structure
+{
+    public class GroupType
+    {
+        public Guid GroupTypeId { get; set; }
+        public TranslatedProperty Name { get; set; }
+    }
+}
