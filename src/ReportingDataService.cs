@@ -207,7 +207,7 @@ namespace Administration.Data.Services
             return u;
         }
 
-        public async Task ExecuteNonQueryStoredProcedureAsync(string storedProcedure, SqlParameter[] parameters = null)
+        public virtual async Task ExecuteNonQueryStoredProcedureAsync(string storedProcedure, SqlParameter[] parameters = null)
         {
             using SqlConnection connection = new(_reportingConnectionString);
             connection.Open();
