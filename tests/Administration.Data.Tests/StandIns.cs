@@ -1,0 +1,49 @@
+using Administration.Data.Models.Structure;
+using Administration.Data.Services;
+using Administration.Data.Stubs;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.Text.Json;
+
+namespace Administration.Data.Tests
+{
+    // The real services on the stand-ins of stubs/, as a caller builds them, over a database seeded with
+    // Root > Child > Grandchild and Root > Sibling in one tenant, a role owned by each, and a user in Child.
+    internal class StandIns
+    {
+        public static readonly string TenantId = Guid.NewGuid().ToString();
+        public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+        public readonly InMemoryAdministrationDatabase Database = new(Json);
+        public readonly RecordingReportingDataService Reporting = new(NullLogger<ReportingDataService>.Instance, Json);
+        public readonly InMemoryMyprogressUserDataService Myprogress = new();
+        public readonly OrganisationDataService Organisations;
+        public readonly RoleDataService Roles;
+
+        public readonly Organisation Root = new() { OrganisationId = Guid.NewGuid(), Name = "Root", Reference = "ROOT" };
+        public readonly Organisation Child = new() { OrganisationId = Guid.NewGuid(), Name = "Child", Reference = "OrgRef1", SystemId = "SYS-CHILD", Description = "The child organisation" };
+        public readonly Organisation Grandchild = new() { OrganisationId = Guid.NewGuid(), Name = "Grandchild", Reference = "GRANDCHILD" };
+        public readonly Organisation Sibling = new() { OrganisationId = Guid.NewGuid(), Name = "Sibling", Reference = "SIBLING" };
+        public readonly Guid UserId = Guid.NewGuid();
+
+        public StandIns()
+        {
+            Organisations = new OrganisationDataService(Database, Database, Json, NullLogger<OrganisationDataService>.Instance, Myprogress, Reporting);
+            Roles = new RoleDataService(Database, Json, NullLogger<RoleDataService>.Instance, Database);
+
+            Database.AddOrganisation(Root, TenantId);
+            Database.AddOrganisation(Child, TenantId, Root.OrganisationId);
+            Database.AddOrganisation(Grandchild, TenantId, Child.OrganisationId);
+            Database.AddOrganisation(Sibling, TenantId, Root.OrganisationId);
+            Database.AddRole(Root.OrganisationId, Role("Admin", "Administrator"));
+            Database.AddRole(Child.OrganisationId, Role("Student", "Student"));
+            Database.AddRole(Grandchild.OrganisationId, Role("Teacher", "Teacher"));
+            Database.AddRole(Sibling.OrganisationId, Role("Guest", "Guest"));
+            Database.AddUser(new User { UserId = UserId, OrganisationId = Child.OrganisationId, Email = "existing@example.com" });
+        }
+
+        private static Role Role(string reference, string name)
+        {
+            return new Role { RoleId = Guid.NewGuid(), Reference = reference, Name = new TranslatedProperty { ["English"] = name } };
+        }
+    }
+}
