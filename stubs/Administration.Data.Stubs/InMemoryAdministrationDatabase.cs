@@ -3,6 +3,7 @@
 // Server would: FOR JSON PATH text split into rows of 2033 characters, nothing when no row matches,
 // scalars, and a new id from a create. A statement is told by the tables and conditions it names.
 // Hand one instance in as both connection providers; seed it with the Add methods.
+using Administration.Data.Models.DTO;
 using Administration.Data.Models.Options;
 using Administration.Data.Models.Structure;
 using Administration.Data.Providers;
@@ -30,6 +31,8 @@ namespace Administration.Data.Stubs
         private readonly JsonSerializerOptions _jsonSerializerOptions;
         private readonly List<OrganisationRow> _organisations = new();
         private readonly List<(Guid OrganisationId, Role Role)> _roles = new();
+        private readonly List<(Guid OrganisationId, GroupType GroupType)> _groupTypes = new();
+        private readonly List<(string Reference, Group Group)> _groups = new();
         private readonly List<User> _users = new();
 
         public InMemoryAdministrationDatabase(JsonSerializerOptions jsonSerializerOptions)
@@ -48,6 +51,17 @@ namespace Administration.Data.Stubs
             lock (_lock) _roles.Add((organisationId, role));
         }
 
+        public void AddGroupType(Guid organisationId, GroupType groupType)
+        {
+            lock (_lock) _groupTypes.Add((organisationId, groupType));
+        }
+
+        public void AddGroup(Group group, string reference)
+        {
+            lock (_lock) _groups.Add((reference, group));
+        }
+
+        // A user's Groups are its memberships, each group with the user's GroupRoleId in it.
         public void AddUser(User user)
         {
             lock (_lock) _users.Add(user);
@@ -86,9 +100,42 @@ namespace Administration.Data.Stubs
         {
             if (sql.Contains("vw_Role_Get"))
             {
-                // all roles, or those of an organisation and its ancestors (IsDescendantOf)
-                var owners = p.TryGetValue("organisationId", out var id) ? Ancestors((Guid)id).ToList() : null;
-                return _roles.Where(r => owners == null || owners.Contains(r.OrganisationId)).Select(r => r.Role);
+                return Owned(_roles, p);
+            }
+
+            if (sql.Contains("vw_GroupType_Get"))
+            {
+                return Owned(_groupTypes, p);
+            }
+
+            if (sql.Contains("vw_UserExport_Get"))
+            {
+                return _users.Select(UserRecordOf);
+            }
+
+            if (sql.Contains("vw_User_Get"))
+            {
+                return _users.Where(u => p.TryGetValue("email", out var email) ? Same(u.Email, (string)email) : u.UserId == (Guid)p["userId"]);
+            }
+
+            if (p.TryGetValue("userIdentifier", out var identifier))
+            {
+                return _users.Where(u => Same(u.UserId.ToString(), (string)identifier)).Select(u => (object)u.UserId);
+            }
+
+            if (sql.Contains("vw_GroupExport_Get"))
+            {
+                return _groups.Select(g => GroupRecordOf(g.Group));
+            }
+
+            if (sql.Contains("vw_Group_Get"))
+            {
+                return _groups.Where(g => g.Group.GroupId == (Guid)p["groupId"]).Select(g => g.Group);
+            }
+
+            if (p.TryGetValue("groupReference", out var groupReference))
+            {
+                return _groups.Where(g => Same(g.Reference, (string)groupReference)).Select(g => (object)g.Group.GroupId);
             }
 
             IEnumerable<Organisation> matches;
@@ -148,9 +195,78 @@ namespace Administration.Data.Stubs
                 case "sp_OrganisationDelete":
                     _organisations.RemoveAll(o => o.Organisation.OrganisationId == (Guid)p["organisationId"]);
                     return Array.Empty<object>();
+
+                case "sp_UserCreate":
+                    var user = Parse<User>(p["user"]);
+                    user.UserId = Guid.NewGuid();
+                    _users.Add(user);
+                    return new object[] { user.UserId };
+
+                case "sp_UserUpdate":
+                    var updated = Parse<User>(p["user"]);
+                    updated.UserId = (Guid)p["userId"];
+                    updated.OrganisationId = (Guid)p["organisationId"];
+                    _users[_users.FindIndex(u => u.UserId == updated.UserId)] = updated;
+                    return Array.Empty<object>();
+
+                case "sp_GroupCreate":
+                    var group = Parse<Group>(p["group"]);
+                    group.GroupId = Guid.NewGuid();
+                    _groups.Add((null, group));
+                    return new object[] { group.GroupId };
             }
 
             throw new NotSupportedException(name);
+        }
+
+        // vw_UserExport_Get: a user with its organisation's reference, its role's reference, and its
+        // groups by reference, each with the name of the user's role in it.
+        private UserRecord UserRecordOf(User user)
+        {
+            return new UserRecord
+            {
+                UserIdentifier = user.UserId.ToString(),
+                FirstName = user.FirstName,
+                LastName = user.LastName,
+                Email = user.Email,
+                OrgReference = Find(user.OrganisationId)?.Organisation.Reference,
+                OrganisationRole = RoleOf(user.RoleId)?.Reference,
+                ExternalIdentifier = user.ExternalIdentifier,
+                GroupRoleDictionary = (user.Groups ?? new List<Group>()).ToDictionary(
+                    g => _groups.First(r => r.Group.GroupId == g.GroupId).Reference,
+                    g => RoleOf(g.GroupRoleId)?.Name.Values.First()),
+                UserId = user.UserId,
+                OrganisationId = user.OrganisationId,
+                RoleId = user.RoleId
+            };
+        }
+
+        // vw_GroupExport_Get: a group with its organisation's reference and its group type's name.
+        private GroupRecord GroupRecordOf(Group group)
+        {
+            return new GroupRecord
+            {
+                Name = group.Name,
+                Description = group.Description,
+                StartDate = group.StartDate,
+                EndDate = group.EndDate,
+                OrgReference = Find(group.OrganisationId)?.Organisation.Reference,
+                GroupTypeName = _groupTypes.FirstOrDefault(t => t.GroupType.GroupTypeId == group.GroupTypeId).GroupType?.Name.Values.First(),
+                OrganisationId = group.OrganisationId,
+                GroupTypeId = group.GroupTypeId
+            };
+        }
+
+        private Role RoleOf(Guid? roleId)
+        {
+            return _roles.FirstOrDefault(r => r.Role.RoleId == roleId).Role;
+        }
+
+        // All rows, or those owned by an organisation and its ancestors (IsDescendantOf).
+        private IEnumerable<object> Owned<T>(List<(Guid OrganisationId, T Item)> rows, Dictionary<string, object> p)
+        {
+            var owners = p.TryGetValue("organisationId", out var id) ? Ancestors((Guid)id).ToList() : null;
+            return rows.Where(r => owners == null || owners.Contains(r.OrganisationId)).Select(r => (object)r.Item);
         }
 
         private T Parse<T>(object json)
@@ -171,7 +287,7 @@ namespace Administration.Data.Stubs
 
         private IEnumerable<Organisation> Organisations(Func<OrganisationRow, bool> where)
         {
-            return _organisations.Where(where).Select(o => o.Organisation).ToList();
+            return _organisations.Where(where).Select(o => o.Organisation);
         }
 
         // An organisation and each of its parents: every organisation that it IsDescendantOf.
