@@ -96,7 +96,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
             return model;
         }
 
-        // The import creates users with no password and sends no invitation; neither is this layer's to keep.
+        // Its one caller, the import, gives no password and asks for no invitation: this layer keeps neither.
         public async Task<User> CreateUser(User model, string password, string tenantId, bool sendInvitation)
         {
             var userData = JsonSerializer.Serialize(model, _jsonSerializerOptions);
