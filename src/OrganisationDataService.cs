@@ -275,7 +275,7 @@ where [Reference] = @OrganisationReference
         }
 
         private const string GetOrgByNameAndTenant = @"
-select vwOG.* 
+select top 1 vwOG.* 
 from [dbo].[vw_Organisation_Get]  vwOG
 INNER JOIN [dbo].[OrganisationProperties] as op on vwOg.OrganisationId=op.OrganisationId
 where op.Name = @orgName AND op.TenantId =@tenantId
@@ -292,7 +292,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
         }
 
         private const string GetOrgByDescriptionAndTenant = @"
-select vwOG.* 
+select top 1 vwOG.* 
 from [dbo].[vw_Organisation_Get]  vwOG
 INNER JOIN [dbo].[OrganisationProperties] as op on vwOg.OrganisationId=op.OrganisationId
 where op.Description LIKE  '%' + @orgName + '%' AND op.TenantId =@tenantId

@@ -166,13 +166,18 @@ namespace Administration.Data.Stubs
                 matches = Organisations(o => true);
             }
 
+            if (sql.Contains("select top 1"))
+            {
+                matches = matches.Take(1);
+            }
+
             if (sql.Contains("FOR JSON"))
             {
                 return matches;
             }
 
-            // select top 1 cast(1 as bit) as [exists], or the organisation's id
-            return sql.Contains("cast(1 as bit)") ? matches.Select(o => (object)true).Take(1) : matches.Select(o => (object)o.OrganisationId);
+            // cast(1 as bit) as [exists], or the organisation's id
+            return sql.Contains("cast(1 as bit)") ? matches.Select(o => (object)true) : matches.Select(o => (object)o.OrganisationId);
         }
 
         private IEnumerable<object> Procedure(string name, Dictionary<string, object> p)

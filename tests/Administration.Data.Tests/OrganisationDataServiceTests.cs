@@ -82,6 +82,11 @@ namespace Administration.Data.Tests
             Assert.Null(await service.GetOrganisationIdByReferenceAsync("unknown"));
             Assert.Equal(Guid.Empty, await service.GetOrganisationIdByUserId(Guid.NewGuid()));
             Assert.False(await service.ReferenceExists("unknown"));
+
+            // a second organisation of that name and description in the tenant: one of them is found
+            _s.Database.AddOrganisation(new Organisation { OrganisationId = Guid.NewGuid(), Name = "Child", Description = "Another child org" }, tenantId, _s.Root.OrganisationId);
+            Assert.Equal("Child", (await service.GetOrganisationByNameAndTenant("Child", tenantId)).Name);
+            Assert.Equal("Child", (await service.GetOrganisationByDescriptionAndTenant("child org", tenantId)).Name);
         }
     }
 }
