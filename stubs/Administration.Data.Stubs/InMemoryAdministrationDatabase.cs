@@ -81,6 +81,11 @@ namespace Administration.Data.Stubs
             {
                 var rows = (commandType == CommandType.StoredProcedure ? Procedure(commandText, values) : Query(commandText, values)).ToList();
 
+                if (commandText.Contains("select top 1"))
+                {
+                    rows = rows.Take(1).ToList();
+                }
+
                 if (!commandText.Contains("FOR JSON") || rows.Count == 0)
                 {
                     return rows;
@@ -164,11 +169,6 @@ namespace Administration.Data.Stubs
             else
             {
                 matches = Organisations(o => true);
-            }
-
-            if (sql.Contains("select top 1"))
-            {
-                matches = matches.Take(1);
             }
 
             if (sql.Contains("FOR JSON"))
